@@ -1,0 +1,9 @@
+namespace Models
+{
+    public class ConsultaDocumentoProcesar
+    {
+        public string TipoFactura { get; set; }
+        public string NumeroFactura { get; set; }
+        public string Ruta { get; set; }
+    }
+}
