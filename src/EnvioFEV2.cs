@@ -24,6 +24,8 @@ namespace SignSoapMessage
         public static string localConexionAux = "";
         public static string localConexionFB = "";
         public static string CodigoEmpresa = "";
+        public static string UrlProduccion = "https://vpfe.dian.gov.co/WcfDianCustomerServices.svc";
+        public static string UrlHabilitacion = "https://vpfe-hab.dian.gov.co/WcfDianCustomerServices.svc";
 
         /// <summary>
         /// Returns true only when the service marks the document valid. If the file is missing, the
@@ -107,10 +109,10 @@ namespace SignSoapMessage
                 wsHttpBinding.Security.Message.EstablishSecurityContext = false;
                 // Production endpoint by default; esPrueba switches to the habilitation endpoint.
                 // The same certificate is used for both.
-                string endpointURL = "https://vpfe.dian.gov.co/WcfDianCustomerServices.svc";
+                string endpointURL = UrlProduccion;
                 if (esPrueba)
                 {
-                    endpointURL = "https://vpfe-hab.dian.gov.co/WcfDianCustomerServices.svc";
+                    endpointURL = UrlHabilitacion;
                 }
                 EndpointAddress endpointAddress = new EndpointAddress(endpointURL);
                 string Msg = "";
@@ -261,10 +263,10 @@ namespace SignSoapMessage
                 wsHttpBinding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
                 wsHttpBinding.Security.Message.AlgorithmSuite = System.ServiceModel.Security.SecurityAlgorithmSuite.Basic256Sha256;
                 wsHttpBinding.Security.Message.EstablishSecurityContext = false;
-                string endpointURL = "https://vpfe.dian.gov.co/WcfDianCustomerServices.svc";
+                string endpointURL = UrlProduccion;
                 if (esPrueba)
                 {
-                    endpointURL = "https://vpfe-hab.dian.gov.co/WcfDianCustomerServices.svc";
+                    endpointURL = UrlHabilitacion;
                 }
                 EndpointAddress endpointAddress = new EndpointAddress(endpointURL);
                 FEV2.WcfDianCustomerServicesClient srv =new FEV2.WcfDianCustomerServicesClient (wsHttpBinding, endpointAddress);
@@ -420,10 +422,10 @@ namespace SignSoapMessage
                 wsHttpBinding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
                 wsHttpBinding.Security.Message.AlgorithmSuite = System.ServiceModel.Security.SecurityAlgorithmSuite.Basic256Sha256;
                 wsHttpBinding.Security.Message.EstablishSecurityContext = false;
-                string endpointURL = "https://vpfe.dian.gov.co/WcfDianCustomerServices.svc";
+                string endpointURL = UrlProduccion;
                 if (esPrueba)
                 {
-                    endpointURL = "https://vpfe-hab.dian.gov.co/WcfDianCustomerServices.svc";
+                    endpointURL = UrlHabilitacion;
                 }
                 EndpointAddress endpointAddress = new EndpointAddress(endpointURL);
                 string Msg = "";
