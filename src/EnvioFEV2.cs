@@ -61,7 +61,7 @@ namespace SignSoapMessage
                 X509Certificate2 miCertificado = null;
                 try
                 {
-                    X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                    using X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                     store.Open(OpenFlags.ReadOnly);
                     // Only an exact single match by serial number is used. With zero or several
                     // matches, miCertificado stays null and the call goes on without a client
@@ -118,7 +118,7 @@ namespace SignSoapMessage
                 string Msg = "";
                 if (EsFE)
                 {
-                    FEV2.WcfDianCustomerServicesClient srv = new FEV2.WcfDianCustomerServicesClient(wsHttpBinding, endpointAddress);
+                    using FEV2.WcfDianCustomerServicesClient srv = new FEV2.WcfDianCustomerServicesClient(wsHttpBinding, endpointAddress);
                     try
                     {
                         srv.ClientCredentials.ClientCertificate.Certificate = miCertificado;
@@ -230,7 +230,7 @@ namespace SignSoapMessage
                 X509Certificate2 miCertificado = null;
                 try
                 {
-                    X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                    using X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                     store.Open(OpenFlags.ReadOnly);
                     var fcollection = store.Certificates.Find(X509FindType.FindBySerialNumber, strserial, false);
                     if (fcollection != null && fcollection.Count == 1)
@@ -269,7 +269,7 @@ namespace SignSoapMessage
                     endpointURL = UrlHabilitacion;
                 }
                 EndpointAddress endpointAddress = new EndpointAddress(endpointURL);
-                FEV2.WcfDianCustomerServicesClient srv =new FEV2.WcfDianCustomerServicesClient (wsHttpBinding, endpointAddress);
+                using FEV2.WcfDianCustomerServicesClient srv =new FEV2.WcfDianCustomerServicesClient (wsHttpBinding, endpointAddress);
 
                 try
                 {
@@ -391,7 +391,7 @@ namespace SignSoapMessage
                 X509Certificate2 miCertificado = null;
                 try
                 {
-                    X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                    using X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                     store.Open(OpenFlags.ReadOnly);
                     var fcollection = store.Certificates.Find(X509FindType.FindBySerialNumber, strserial, false);
                     if (fcollection != null && fcollection.Count == 1)
@@ -429,7 +429,7 @@ namespace SignSoapMessage
                 }
                 EndpointAddress endpointAddress = new EndpointAddress(endpointURL);
                 string Msg = "";
-                FEV2.WcfDianCustomerServicesClient srv = new FEV2.WcfDianCustomerServicesClient(wsHttpBinding, endpointAddress);
+                using FEV2.WcfDianCustomerServicesClient srv = new FEV2.WcfDianCustomerServicesClient(wsHttpBinding, endpointAddress);
                 try
                 {
                     srv.ClientCredentials.ClientCertificate.Certificate = miCertificado ;

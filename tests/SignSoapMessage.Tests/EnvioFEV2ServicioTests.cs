@@ -2,6 +2,7 @@ using Models;
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -91,6 +92,9 @@ namespace SignSoapMessage.Tests
             retorno = EnvioFEV2.ObtenerStatus(certificados.Serial, "desconocido", false, out strError, out mensaje);
             Assert.False(retorno);
             Assert.NotEqual("", strError);
+
+            // Each call closes its channel, so no connection to the service stays open.
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), c => c.RemoteEndPoint.Port == 5443 && c.State == TcpState.Established);
         }
 
         [Fact]
