@@ -155,12 +155,12 @@ namespace SignSoapMessage
                         Msg = dr[0].StatusDescription;
 
                         string[] errores = dr[0].ErrorMessage;
-                        // If XmlBase64Bytes or ErrorMessage is null, the exception is swallowed.
-                        // In that case Msg keeps only the status description and xmlApplication
-                        // stays empty, while retorno is already set from IsValid.
+                        // A null XmlBase64Bytes leaves xmlApplication empty. If ErrorMessage is
+                        // null, the exception is swallowed and Msg keeps only the status
+                        // description, while retorno is already set from IsValid.
                         try
                         {
-                            xmlApplication = Encoding.UTF8.GetString(dr[0].XmlBase64Bytes);
+                            xmlApplication = Encoding.UTF8.GetString(dr[0].XmlBase64Bytes ?? new byte[0]);
 
                             foreach (var sm in errores)
                             {
@@ -180,11 +180,11 @@ namespace SignSoapMessage
                         Msg = dr.StatusDescription;
 
                         string[] errores = dr.ErrorMessage;
-                        // Same handling as the test set branch. A missing response XML or error
-                        // list leaves Msg as just the status description.
+                        // Same handling as the test set branch. A missing error list leaves Msg as
+                        // just the status description.
                         try
                         {
-                            xmlApplication = Encoding.UTF8.GetString(dr.XmlBase64Bytes);
+                            xmlApplication = Encoding.UTF8.GetString(dr.XmlBase64Bytes ?? new byte[0]);
 
                             foreach (var sm in errores)
                             {
@@ -285,9 +285,8 @@ namespace SignSoapMessage
                 FEV2.DianResponse dr = srv.GetStatus(trackid);
 
                 string[] errores = dr.ErrorMessage;
-                // GetString throws on a null byte array. Here it is not guarded, so a response
-                // without XML ends up in the outer catch and strError.
-                var xamlApplication = Encoding.UTF8.GetString(dr.XmlBase64Bytes);
+                // A response without XML, such as one still being processed, is read like any other.
+                var xamlApplication = Encoding.UTF8.GetString(dr.XmlBase64Bytes ?? new byte[0]);
 
 
                 string Msg = dr.StatusDescription;
@@ -296,10 +295,9 @@ namespace SignSoapMessage
                     Msg = string.Format("{0}{1}{2}", Msg, Environment.NewLine, sm);
                 }
                 // The result reflects IsValid from the service. Mensaje carries the service's
-                // status message.
+                // status message, then the status description and the error messages.
                 retorno = dr.IsValid;
-                Mensaje = dr.StatusCode + dr.StatusMessage;
-                Mensaje = dr.StatusMessage;
+                Mensaje = string.Format("{0}{1}{2}", dr.StatusMessage, Environment.NewLine, Msg);
             }
             catch (Exception excepcion)
             {
@@ -449,11 +447,11 @@ namespace SignSoapMessage
                     Msg = dr.StatusDescription;
 
                     string[] errores = dr.ErrorMessage;
-                    // A null XML or error list from the service is swallowed here. retorno still
+                    // A null error list from the service is swallowed here. retorno still
                     // reflects IsValid.
                     try
                     {
-                        xmlApplication = Encoding.UTF8.GetString(dr.XmlBase64Bytes);
+                        xmlApplication = Encoding.UTF8.GetString(dr.XmlBase64Bytes ?? new byte[0]);
 
                         foreach (var sm in errores)
                         {

@@ -91,7 +91,8 @@ namespace SignSoapMessage.Tests
 
             retorno = EnvioFEV2.ObtenerStatus(certificados.Serial, "desconocido", false, out strError, out mensaje);
             Assert.False(retorno);
-            Assert.NotEqual("", strError);
+            Assert.Equal("", strError);
+            Assert.Contains("No hay documento con TrackId desconocido", mensaje);
 
             // Each call closes its channel, so no connection to the service stays open.
             Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), c => c.RemoteEndPoint.Port == 5443 && c.State == TcpState.Established);
