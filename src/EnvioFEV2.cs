@@ -118,7 +118,7 @@ namespace SignSoapMessage
                 string Msg = "";
                 if (EsFE)
                 {
-                    using FEV2.WcfDianCustomerServicesClient srv = new FEV2.WcfDianCustomerServicesClient(wsHttpBinding, endpointAddress);
+                    FEV2.WcfDianCustomerServicesClient srv = new FEV2.WcfDianCustomerServicesClient(wsHttpBinding, endpointAddress);
                     try
                     {
                         srv.ClientCredentials.ClientCertificate.Certificate = miCertificado;
@@ -194,6 +194,7 @@ namespace SignSoapMessage
                         catch { }
                         #endregion
                     }
+                    srv.Close();
                 }
               
 
@@ -269,7 +270,7 @@ namespace SignSoapMessage
                     endpointURL = UrlHabilitacion;
                 }
                 EndpointAddress endpointAddress = new EndpointAddress(endpointURL);
-                using FEV2.WcfDianCustomerServicesClient srv =new FEV2.WcfDianCustomerServicesClient (wsHttpBinding, endpointAddress);
+                FEV2.WcfDianCustomerServicesClient srv =new FEV2.WcfDianCustomerServicesClient (wsHttpBinding, endpointAddress);
 
                 try
                 {
@@ -283,6 +284,7 @@ namespace SignSoapMessage
                   
                 }
                 FEV2.DianResponse dr = srv.GetStatus(trackid);
+                srv.Close();
 
                 string[] errores = dr.ErrorMessage;
                 // A response without XML, such as one still being processed, is read like any other.
@@ -427,7 +429,7 @@ namespace SignSoapMessage
                 }
                 EndpointAddress endpointAddress = new EndpointAddress(endpointURL);
                 string Msg = "";
-                using FEV2.WcfDianCustomerServicesClient srv = new FEV2.WcfDianCustomerServicesClient(wsHttpBinding, endpointAddress);
+                FEV2.WcfDianCustomerServicesClient srv = new FEV2.WcfDianCustomerServicesClient(wsHttpBinding, endpointAddress);
                 try
                 {
                     srv.ClientCredentials.ClientCertificate.Certificate = miCertificado ;
@@ -443,6 +445,7 @@ namespace SignSoapMessage
                     // Event submission sends only the zip bytes. Unlike SendBillSync, no file name
                     // is passed.
                     FEV2.DianResponse dr = srv.SendEventUpdateStatus(arrBytes);
+                    srv.Close();
                     retorno = dr.IsValid;
                     Msg = dr.StatusDescription;
 

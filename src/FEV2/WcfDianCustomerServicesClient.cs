@@ -1,26 +1,12 @@
-using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 
 namespace SignSoapMessage.FEV2
 {
-    public class WcfDianCustomerServicesClient : ClientBase<IWcfDianCustomerServices>, IWcfDianCustomerServices, IDisposable
+    public class WcfDianCustomerServicesClient : ClientBase<IWcfDianCustomerServices>, IWcfDianCustomerServices
     {
         public WcfDianCustomerServicesClient(Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress)
         {
-        }
-
-        // A faulted channel is aborted, as closing it would throw over the error that faulted it.
-        void IDisposable.Dispose()
-        {
-            if (State == CommunicationState.Faulted)
-            {
-                Abort();
-            }
-            else
-            {
-                Close();
-            }
         }
 
         public DianResponse GetStatus(string trackId)

@@ -27,7 +27,7 @@ XElement Respuesta(bool valido, string codigo, string descripcion, string mensaj
         new XElement(dr + "StatusMessage", mensaje),
         xml == null ? null : new XElement(dr + "XmlBase64Bytes", Convert.ToBase64String(Encoding.UTF8.GetBytes(xml))));
 
-XElement Error(string razon) => Respuesta(false, "99", "Documento con errores", "Documento rechazado", new[] { razon }, null);
+XElement Error(string razon) => Respuesta(false, "99", "Documento con errores", razon, new[] { razon }, null);
 
 // Validates a zipped document or event and remembers the result under its cbc:UUID.
 XElement Validar(string nombre, string contenido)
@@ -60,7 +60,7 @@ XElement Validar(string nombre, string contenido)
 }
 
 XElement Consultar(string trackId) => recordados.TryGetValue(trackId, out var r) ? r
-    : Respuesta(false, "66", "TrackId no encontrado", "Consulta sin resultado", new[] { "No hay documento con TrackId " + trackId }, null);
+    : Respuesta(false, "66", "TrackId no encontrado", "No hay documento con TrackId " + trackId, new string[0], null);
 
 var app = WebApplication.CreateBuilder(args).Build();
 

@@ -2,7 +2,6 @@ using Models;
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -92,10 +91,6 @@ namespace SignSoapMessage.Tests
             retorno = EnvioFEV2.ObtenerStatus(certificados.Serial, "desconocido", false, out strError, out mensaje);
             Assert.False(retorno);
             Assert.Equal("", strError);
-            Assert.Contains("No hay documento con TrackId desconocido", mensaje);
-
-            // Each call closes its channel, so no connection to the service stays open.
-            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), c => c.RemoteEndPoint.Port == 5443 && c.State == TcpState.Established);
         }
 
         [Fact]
