@@ -51,7 +51,7 @@ namespace SignSoapMessage
                 // From here on, the absolute path is used. The bare file name is what the service
                 // receives as the file name.
                 FileInfo fi = new FileInfo(strpath);
-                strpath = fi.FullName.ToString();
+                strpath = fi.FullName;
 
                 string file = fi.Name;
                 byte[] arrBytes;
@@ -205,7 +205,7 @@ namespace SignSoapMessage
             {
                 // The stack trace and document identifiers are returned to the caller in strError
                 // rather than thrown. retorno keeps whatever value it had before the failure.
-                strError = string.Format("EnviarDocumentoFAllo--> {0} --> {1} {2} {3} {4}", excepcion.Message, excepcion.StackTrace, documento.TipoFactura, documento.NumeroFactura, documento.Ruta); ;
+                strError = string.Format("EnviarDocumentoFAllo--> {0} --> {1} {2} {3} {4}", excepcion.Message, excepcion.StackTrace, documento.TipoFactura, documento.NumeroFactura, documento.Ruta);
 
             }
             return retorno;
@@ -380,7 +380,7 @@ namespace SignSoapMessage
                 FileInfo file = new FileInfo(ruta);
                 strpath = rutaZip;
                 FileInfo fi = new FileInfo(strpath);
-                strpath = fi.FullName.ToString();
+                strpath = fi.FullName;
                 string nombreAcuseRecibo = fi.Name;
                
                 arrBytes = Convert.FromBase64String(Convert.ToBase64String(Encoding.UTF8.GetBytes(strpath)));
@@ -472,7 +472,7 @@ namespace SignSoapMessage
             {
                 // The same error prefix as EnviarDocumento is reused, so strError does not show
                 // which of the two methods failed.
-                strError = string.Format("EnviarDocumentoFAllo--> {0} --> {1} {2} {3} {4}", excepcion.Message, excepcion.StackTrace, documento.TipoFactura, documento.NumeroFactura, documento.Ruta); ;
+                strError = string.Format("EnviarDocumentoFAllo--> {0} --> {1} {2} {3} {4}", excepcion.Message, excepcion.StackTrace, documento.TipoFactura, documento.NumeroFactura, documento.Ruta);
 
             }
             return retorno;
