@@ -55,7 +55,6 @@ namespace SignSoapMessage
 
                 string file = fi.Name;
                 byte[] arrBytes;
-                arrBytes = Convert.FromBase64String(Convert.ToBase64String(Encoding.UTF8.GetBytes(strpath)));
                 arrBytes = File.ReadAllBytes(strpath);
 
                 X509Certificate2 miCertificado = null;
@@ -137,11 +136,9 @@ namespace SignSoapMessage
                     {
                         #region SendTestSetAsync
 
-                        string zipKey = "";
-
                         // The test set call only returns a zip key. The result has to be fetched
                         // separately with GetStatusZip.
-                        zipKey = srv.SendTestSetAsync(file, arrBytes, testid).ZipKey;
+                        string zipKey = srv.SendTestSetAsync(file, arrBytes, testid).ZipKey;
 
                         // This fixed 10 second wait gives the service time to process the zip
                         // before its status is requested. A response that is not ready yet is
@@ -287,9 +284,6 @@ namespace SignSoapMessage
                 srv.Close();
 
                 string[] errores = dr.ErrorMessage;
-                // A response without XML, such as one still being processed, is read like any other.
-                var xamlApplication = Encoding.UTF8.GetString(dr.XmlBase64Bytes ?? new byte[0]);
-
 
                 string Msg = dr.StatusDescription;
                 foreach (var sm in errores)
@@ -377,13 +371,11 @@ namespace SignSoapMessage
                     strError = Mensaje;
                     return retorno;
                 }
-                FileInfo file = new FileInfo(ruta);
                 strpath = rutaZip;
                 FileInfo fi = new FileInfo(strpath);
                 strpath = fi.FullName;
                 string nombreAcuseRecibo = fi.Name;
                
-                arrBytes = Convert.FromBase64String(Convert.ToBase64String(Encoding.UTF8.GetBytes(strpath)));
                 // If the derived zip does not exist, ReadAllBytes throws. That exception is
                 // reported through the outer catch in strError, not as "Archivo no se encuentra".
                 arrBytes = File.ReadAllBytes(strpath);
